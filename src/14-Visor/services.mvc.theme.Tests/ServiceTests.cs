@@ -1,0 +1,72 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Net;
+using System.Net.Http;
+using System.Text.Json;
+using System.Threading;
+using Xunit;
+
+namespace services.mvc.theme.Tests
+{
+    // Starts the site once, the way the README starts it, and stops it and all it started at the end.
+    public sealed class Site : IDisposable
+    {
+        public const string Url = "http://127.0.0.1:8095";
+        public readonly HttpClient Http = new HttpClient { BaseAddress = new Uri(Url) };
+        private readonly Process serve;
+
+        public Site()
+        {
+            var root = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "stubs")))
+            {
+                root = Path.GetDirectoryName(root.TrimEnd('/'));
+            }
+
+            var start = new ProcessStartInfo("bash", Path.Combine(root, "stubs/iis/serve"));
+            start.Environment["PORT"] = "8095";
+            serve = Process.Start(start);
+            for (var i = 0; i < 120; i++)
+            {
+                try
+                {
+                    if (Http.GetAsync("api/values").Result.IsSuccessStatusCode) return;
+                }
+                catch (AggregateException) { }
+                Thread.Sleep(1000);
+            }
+            Dispose();
+            throw new Exception("the site did not start");
+        }
+
+        public void Dispose() => serve.Kill(true);
+    }
+
+    public class ServiceTests : IClassFixture<Site>
+    {
+        private readonly HttpClient http;
+
+        public ServiceTests(Site site) => http = site.Http;
+
+        private JsonElement Get(string url, out HttpResponseMessage response, params string[] headers)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Get, url);
+            for (var i = 0; i < headers.Length; i += 2) request.Headers.Add(headers[i], headers[i + 1]);
+            response = http.SendAsync(request).Result;
+            Stream body = response.Content.ReadAsStream();
+            if (response.Content.Headers.ContentEncoding.Contains("gzip")) body = new GZipStream(body, CompressionMode.Decompress);
+            return JsonDocument.Parse(body).RootElement;
+        }
+
+        [Fact]
+        public void ValuesAnswersTheSampleApi()
+        {
+            Assert.Equal("[\"value1\",\"value2\"]", Get("api/values", out _).GetRawText());
+            Assert.Equal("value", Get("api/values/5", out _).GetString());
+            var put = http.PutAsync("api/values/5", new StringContent("\"a\"", null, "application/json")).Result;
+            Assert.Equal(HttpStatusCode.NoContent, put.StatusCode);
+        }
+    }
+}

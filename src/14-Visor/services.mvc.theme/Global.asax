@@ -1,0 +1,1 @@
+<%@ Application Inherits="services.mvc.theme.WebApiApplication" Language="C#" %>
