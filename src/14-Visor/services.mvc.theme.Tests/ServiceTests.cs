@@ -68,5 +68,34 @@ namespace services.mvc.theme.Tests
             var put = http.PutAsync("api/values/5", new StringContent("\"a\"", null, "application/json")).Result;
             Assert.Equal(HttpStatusCode.NoContent, put.StatusCode);
         }
+
+        [Fact]
+        public void ThemeGivesItsLayout()
+        {
+            var json = Get("api/Theme/default/main", out var response, "Referer", "http://page/x", "Origin", "http://page");
+            Assert.Equal(200, json.GetProperty("status").GetInt32());
+            Assert.Contains("<header>Visor</header>", json.GetProperty("html").GetString());
+            Assert.Equal(Site.Url + "/Content/themes/default", json.GetProperty("path").GetString());
+            Assert.Equal("http://localhost/services.mvc.css", json.GetProperty("serviceCss").GetString());
+            Assert.Equal("http://localhost/services.mvc.js", json.GetProperty("serviceJs").GetString());
+            Assert.Equal("http://page/x", json.GetProperty("referer").GetString());
+            Assert.Equal("*", string.Join(",", response.Headers.GetValues("Access-Control-Allow-Origin")));
+        }
+
+        [Fact]
+        public void ThemeBranches()
+        {
+            var missingLayout = Get("v1/Theme/default/other", out _);
+            Assert.Equal(200, missingLayout.GetProperty("status").GetInt32());
+            Assert.Contains("id=\"noFound\"", missingLayout.GetProperty("html").GetString());
+
+            var missingTheme = Get("api/Theme/nada/main", out _);
+            Assert.Equal(400, missingTheme.GetProperty("status").GetInt32());
+            Assert.Contains("[nada]", missingTheme.GetProperty("html").GetString());
+
+            var zipped = Get("api/Theme/default/main", out var response, "Accept-Encoding", "gzip");
+            Assert.Contains("gzip", response.Content.Headers.ContentEncoding);
+            Assert.Equal(Get("api/Theme/default/main", out _).GetRawText(), zipped.GetRawText());
+        }
     }
 }

@@ -168,12 +168,12 @@ namespace services.mvc.theme.Controllers
                     string[] files = Directory.GetFiles(System.Web.HttpContext.Current.Server.MapPath(pathPartial));
                     foreach (string path in files)
                     {
-                        if (nameSection.Length > 0 && path.Contains(nameSection))
+                        if (nameSection.Length > 0 && System.IO.Path.GetFileName(path).Contains(nameSection))
                         {
                             htmlPartial = Utils.GetContentFile(path);
                         }
 
-                        if (path.Contains(layout))
+                        if (System.IO.Path.GetFileName(path).Contains(layout))
                         {
                             html = Utils.GetContentFile(path);
                             findTheme = true;
