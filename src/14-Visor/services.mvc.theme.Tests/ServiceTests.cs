@@ -97,5 +97,21 @@ namespace services.mvc.theme.Tests
             Assert.Contains("gzip", response.Content.Headers.ContentEncoding);
             Assert.Equal(Get("api/Theme/default/main", out _).GetRawText(), zipped.GetRawText());
         }
+
+        [Fact]
+        public void ViewGivesItsPackage()
+        {
+            var json = Get("api/Theme/home", out _);
+            Assert.Equal(200, json.GetProperty("status").GetInt32());
+            Assert.Contains("class=\"home\"", json.GetProperty("html").GetString());
+            Assert.Single(json.GetProperty("css").EnumerateArray());
+            var js = Assert.Single(json.GetProperty("js").EnumerateArray()).GetString();
+            Assert.StartsWith("@" + Site.Url + "/Content/views/home/home.js?v=", js);
+            Assert.Equal("console.log(\"home\");\n", http.GetStringAsync(js.Substring(1)).Result);
+
+            var missing = Get("api/Theme/nada", out _);
+            Assert.Equal(400, missing.GetProperty("status").GetInt32());
+            Assert.Contains("[nada]", missing.GetProperty("html").GetString());
+        }
     }
 }
