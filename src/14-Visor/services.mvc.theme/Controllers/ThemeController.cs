@@ -12,7 +12,7 @@ using Newtonsoft.Json;
 
 namespace services.mvc.theme.Controllers
 {
-    [EnableCorsAttribute("*", "*", "*")]
+    [EnableCors("*", "*", "*")]
     [CompressApi()]
     public class ThemeController : ApiController
     {
