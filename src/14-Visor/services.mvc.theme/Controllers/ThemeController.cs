@@ -43,7 +43,7 @@ namespace services.mvc.theme.Controllers
             string html = "";
             string global = System.Web.HttpContext.Current.Server.MapPath("~/Content/global.json");
 
-            dynamic theme = Utils.GetObjectJson(global);
+            dynamic catalog = Utils.GetObjectJson(global);
             string pathView = "";
 
             string urlApp = System.Web.HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority);
@@ -58,7 +58,7 @@ namespace services.mvc.theme.Controllers
 
             try
             {
-                string dir = theme.views;
+                string dir = catalog.views;
                 string[] dirs = Directory.GetDirectories(System.Web.HttpContext.Current.Server.MapPath(dir));
                 pathView = Utils.GetUrlPath(System.Web.HttpContext.Current.Server.MapPath(dir));
 
@@ -120,7 +120,7 @@ namespace services.mvc.theme.Controllers
             string html = "";
             string global = System.Web.HttpContext.Current.Server.MapPath("~/Content/global.json");
 
-            dynamic vTheme = Utils.GetObjectJson(global);
+            dynamic catalog = Utils.GetObjectJson(global);
 
             string urlApp = System.Web.HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority);
             string pathTheme = "";
@@ -135,8 +135,8 @@ namespace services.mvc.theme.Controllers
 
             try
             {
-                bool findService = false;
                 bool findTheme = false;
+                bool findLayout = false;
                 string pathPartial = "";
                 string nameSection = "";
                 string htmlPartial = "";
@@ -151,19 +151,19 @@ namespace services.mvc.theme.Controllers
                     serviceJs = System.Configuration.ConfigurationManager.AppSettings["serviceJs"].ToString();
                 }
 
-                foreach (var temVal in vTheme.theme)
+                foreach (var temVal in catalog.theme)
                 {
                     if (temVal.Name == theme)
                     {
                         var value = temVal.Value;
                         pathPartial = value.path;
                         nameSection = value.noFound;
-                        findService = true;
+                        findTheme = true;
                         break;
                     }
                 }
 
-                if (findService)
+                if (findTheme)
                 {
                     string[] files = Directory.GetFiles(System.Web.HttpContext.Current.Server.MapPath(pathPartial));
                     foreach (string path in files)
@@ -176,20 +176,20 @@ namespace services.mvc.theme.Controllers
                         if (System.IO.Path.GetFileName(path).Contains(layout))
                         {
                             html = Utils.GetContentFile(path);
-                            findTheme = true;
+                            findLayout = true;
                         }
                     }
 
                     // sino se encuentra el layout, se le asigna la sección por defecto
-                    if (!findTheme && nameSection.Length > 0)
+                    if (!findLayout && nameSection.Length > 0)
                     {
-                        findTheme = true;
+                        findLayout = true;
                         html = htmlPartial;
                     }
 
                     pathTheme = Utils.GetUrlPath(System.Web.HttpContext.Current.Server.MapPath(pathPartial));
 
-                    if (!findTheme)
+                    if (!findLayout)
                     {
                         throw new Exception(string.Format("El Layout [{1}] de la plantilla [{0}] no existe en el catálogo.", theme, layout));
                     }
